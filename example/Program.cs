@@ -21,6 +21,7 @@ namespace Example
             body.baseNameToken = "BANDIT2_BODY_NAME";
             body.baseDamage = 12f;
             body.levelDamage = 2.4f;
+            body.level = 2f;
             body.RecalculateStats();
             GameObject target = new GameObject("LemurianBody");
             HealthComponent health = target.AddComponent<HealthComponent>();

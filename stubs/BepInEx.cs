@@ -17,12 +17,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     /// <summary>The loader creates the plug-in as a component: Config is BepInEx/config/&lt;GUID&gt;.cfg under the working folder.</summary>
@@ -125,16 +123,16 @@ namespace BepInEx.Logging
     /// <summary>Prints each message on the console with its level and source.</summary>
     public sealed class ManualLogSource
     {
+        private readonly string _sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            _sourceName = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void Log(LogLevel level, object data)
         {
-            Console.WriteLine("[" + level + ": " + SourceName + "] " + data);
+            Console.WriteLine("[" + level + ": " + _sourceName + "] " + data);
         }
     }
 }

@@ -37,7 +37,6 @@ namespace RoR2
 
     public enum DamageColorIndex
     {
-        Default,
         Heal
     }
 
@@ -69,7 +68,6 @@ namespace RoR2
         public GameObject owner;
         public float damage;
         public float procCoefficient = 1f;
-        public bool isCrit;
         public DamageTypeCombo damageType;
         public float minSpread;
         public float maxSpread;
@@ -158,14 +156,13 @@ namespace RoR2
 
     public class BuffDef
     {
-        public string name;
     }
 
     public static class RoR2Content
     {
         public static class Buffs
         {
-            public static readonly BuffDef BanditSkull = new BuffDef { name = "BanditSkull" };
+            public static readonly BuffDef BanditSkull = new BuffDef();
         }
     }
 

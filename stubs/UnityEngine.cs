@@ -13,7 +13,6 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        public GameObject gameObject { get; internal set; }
     }
 
     public class MonoBehaviour : Component
@@ -27,8 +26,6 @@ namespace UnityEngine
 
     public struct Vector3
     {
-        public float x, y, z;
-
         public static Vector3 zero
         {
             get { return new Vector3(); }
@@ -58,7 +55,7 @@ namespace UnityEngine
         /// <summary>As Unity does: the new component's Awake runs before AddComponent returns.</summary>
         public T AddComponent<T>() where T : Component, new()
         {
-            T component = new T { gameObject = this, name = name };
+            T component = new T();
             _components.Add(component);
             MethodInfo awake = typeof(T).GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             if (awake != null) awake.Invoke(component, null);
