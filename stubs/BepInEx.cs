@@ -42,13 +42,6 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigEntry<T>
     {
-        internal ConfigEntry(string description, T value)
-        {
-            Description = description;
-            Value = value;
-        }
-
-        internal string Description { get; }
         public T Value { get; set; }
     }
 
@@ -84,9 +77,9 @@ namespace BepInEx.Configuration
             if (_fromFile.TryGetValue(section + "\n" + key, out string text))
                 value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
 
-            ConfigEntry<T> entry = new ConfigEntry<T>(description, value);
+            ConfigEntry<T> entry = new ConfigEntry<T> { Value = value };
             _entries.Add(new KeyValuePair<string, Func<string>>(section, () =>
-                "## " + entry.Description.Replace("\n", "\n## ") + "\n" + key + " = " +
+                "## " + description.Replace("\n", "\n## ") + "\n" + key + " = " +
                 Convert.ToString(entry.Value, CultureInfo.InvariantCulture) + "\n"));
             Save();
             return entry;
