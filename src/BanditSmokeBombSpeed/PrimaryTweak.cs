@@ -154,15 +154,13 @@ namespace BanditSmokeBombSpeed
                 bulletAttack.damage *= RifleDamagePercent.Value / VanillaRifleDamagePercent.Value;
             }
 
-            // 缩小弹道偏移：bulletAttack 的 minSpread/maxSpread 与方向系数
-            // spreadPitchScale / spreadYawScale，以及开火后准星扩大的 spreadBloomValue。
+            // 缩小弹道偏移：bulletAttack 的 minSpread/maxSpread（方向系数 spreadPitchScale /
+            // spreadYawScale 会再乘一次，保持原样），以及开火后准星扩大的 spreadBloomValue。
             if (RifleSpreadMultiplier != null)
             {
                 float m = RifleSpreadMultiplier.Value;
                 bulletAttack.minSpread *= m;
                 bulletAttack.maxSpread *= m;
-                bulletAttack.spreadPitchScale *= m;
-                bulletAttack.spreadYawScale *= m;
             }
             Bandit2FireRifle rifle = __instance as Bandit2FireRifle;
             if (rifle != null)
