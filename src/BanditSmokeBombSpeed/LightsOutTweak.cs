@@ -13,7 +13,7 @@ using UnityEngine;
 namespace BanditSmokeBombSpeed
 {
     /// <summary>
-    /// Area A —— 熄灯（痞走枪手 R 技能的射击状态）相关修改。
+    /// 熄灯（痞走枪手 R 技能的射击状态）相关修改。
     ///
     /// ① 可选择保留或移除熄灯「击败敌人重置所有技能冷却」的效果。
     /// ② 熄灯命中时清算目标身上的出血（SuperBleed）与流血（Bleed），按层数结算一次伤害。

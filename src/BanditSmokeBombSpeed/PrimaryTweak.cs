@@ -11,7 +11,7 @@ using RoR2;
 namespace BanditSmokeBombSpeed
 {
     /// <summary>
-    /// 区域 B —— 调整两个 M1（迸射 / 轰击）的伤害、触发系数与弹道偏移。
+    /// 调整两个 M1（迸射 / 轰击）的伤害、触发系数与弹道偏移。
     ///
     /// 原版 M1：
     ///   迸射 FireShotgun2：5 颗弹丸，每颗 100%

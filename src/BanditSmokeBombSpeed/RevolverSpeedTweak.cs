@@ -10,7 +10,7 @@ using RoR2;
 namespace BanditSmokeBombSpeed
 {
     /// <summary>
-    /// 区域 C —— 熄灯与亡命徒（两个 R 技能）的动画加速。
+    /// 熄灯与亡命徒（两个 R 技能）的动画加速。
     ///
     /// 在 BaseSidearmState.OnEnter 之后把 duration 除以倍率，
     /// 状态时长与动画一起按倍率加快。
