@@ -208,12 +208,10 @@ namespace BanditSmokeBombSpeed
             // 给子弹打上标记位。
             if (MarkerBit != 0UL)
             {
-                DamageTypeCombo tagged = self.damageType;
-                object boxed = tagged;
+                object boxed = self.damageType;
                 ulong raw = Convert.ToUInt64(ComboRawField.GetValue(boxed)) | MarkerBit;
                 ComboRawField.SetValue(boxed, Convert.ChangeType(raw, ComboRawField.FieldType));
-                tagged = (DamageTypeCombo)boxed;
-                self.damageType = tagged;
+                self.damageType = (DamageTypeCombo)boxed;
             }
 
             _lastFireTime = Time.time;
@@ -284,8 +282,7 @@ namespace BanditSmokeBombSpeed
             DotController controller = DotController.FindDotController(victim);
             if (controller == null || DotStackListField == null || DotIndexField == null) return;
 
-            object raw = DotStackListField.GetValue(controller);
-            IList stacks = raw as IList;
+            IList stacks = DotStackListField.GetValue(controller) as IList;
             if (stacks == null || stacks.Count == 0) return;
 
             int hemorrhages = 0, bleeds = 0;
@@ -401,8 +398,7 @@ namespace BanditSmokeBombSpeed
         private static ulong RawOf(DamageTypeCombo combo)
         {
             if (ComboRawField == null) return 0UL;
-            object boxed = combo;
-            object rawValue = ComboRawField.GetValue(boxed);
+            object rawValue = ComboRawField.GetValue(combo);
             return rawValue == null ? 0UL : Convert.ToUInt64(rawValue);
         }
 
