@@ -28,11 +28,11 @@ namespace BanditSmokeBombSpeed
         private const float VanillaStackBonus = 0.1f;
 
         // CharacterBody.damage 的写入方式：优先写后备字段，否则走属性。
-        private static readonly FieldInfo DamageBackingField = HarmonyLib.AccessTools.Field(typeof(RoR2.CharacterBody), "<damage>k__BackingField");
-        private static readonly PropertyInfo DamageProperty = HarmonyLib.AccessTools.Property(typeof(RoR2.CharacterBody), "damage");
+        private static readonly FieldInfo DamageBackingField = AccessTools.Field(typeof(CharacterBody), "<damage>k__BackingField");
+        private static readonly PropertyInfo DamageProperty = AccessTools.Property(typeof(CharacterBody), "damage");
 
         // EntityState.characterBody 是 protected，只用反射读。
-        private static readonly PropertyInfo CharacterBodyProperty = HarmonyLib.AccessTools.Property(typeof(EntityState), "characterBody");
+        private static readonly PropertyInfo CharacterBodyProperty = AccessTools.Property(typeof(EntityState), "characterBody");
 
         public static void Init(ConfigFile config, ManualLogSource logger)
         {
@@ -72,8 +72,8 @@ namespace BanditSmokeBombSpeed
         {
             string where = targetType.Name + "." + targetMethod;
 
-            MethodInfo original = HarmonyLib.AccessTools.Method(targetType, targetMethod);
-            MethodInfo postfix = HarmonyLib.AccessTools.Method(typeof(DesperadoTweak), patchMethod);
+            MethodInfo original = AccessTools.Method(targetType, targetMethod);
+            MethodInfo postfix = AccessTools.Method(typeof(DesperadoTweak), patchMethod);
 
             if (original == null) { Log(LogLevel.Error, "补丁失败：找不到目标方法 " + where); return; }
             if (postfix == null) { Log(LogLevel.Error, "补丁失败：找不到补丁方法 " + patchMethod); return; }
@@ -145,7 +145,7 @@ namespace BanditSmokeBombSpeed
 
         private static int StacksOf(CharacterBody body)
         {
-            return body == null ? 0 : body.GetBuffCount(RoR2.RoR2Content.Buffs.BanditSkull);
+            return body == null ? 0 : body.GetBuffCount(RoR2Content.Buffs.BanditSkull);
         }
 
         private static float StackAttackMultiplier(int stacks)
