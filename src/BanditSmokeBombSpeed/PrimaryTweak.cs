@@ -144,7 +144,7 @@ namespace BanditSmokeBombSpeed
             }
         }
 
-        private static void ApplyRifle(Bandit2FirePrimaryBase __instance, BulletAttack bulletAttack)
+        private static void ApplyRifle(Bandit2FirePrimaryBase state, BulletAttack bulletAttack)
         {
             if (RifleDamagePercent == null || VanillaRifleDamagePercent == null) return;
 
@@ -162,7 +162,7 @@ namespace BanditSmokeBombSpeed
                 bulletAttack.minSpread *= m;
                 bulletAttack.maxSpread *= m;
             }
-            Bandit2FireRifle rifle = __instance as Bandit2FireRifle;
+            Bandit2FireRifle rifle = state as Bandit2FireRifle;
             if (rifle != null)
             {
                 float spreadScale = RifleSpreadMultiplier != null ? RifleSpreadMultiplier.Value : 1f;
