@@ -71,8 +71,6 @@ namespace RoR2
         public DamageTypeCombo damageType;
         public float minSpread;
         public float maxSpread;
-        public float spreadPitchScale = 1f;
-        public float spreadYawScale = 1f;
 
         /// <summary>Runs through the MMHOOK hooks; the game's own aiming and raycasts are not rebuilt.</summary>
         public void Fire()

@@ -23,9 +23,8 @@ namespace BanditSmokeBombSpeed.Tests
             rifle.ModifyBullet(slug);
             Assert.Equal(38f, slug.damage, 4);
             Assert.Equal(1f, slug.procCoefficient);
-            // 偏移角 = [minSpread, maxSpread] × spreadPitchScale / spreadYawScale：整体降到 15%
-            Assert.Equal(0.15f, slug.minSpread * slug.spreadPitchScale, 4);
-            Assert.Equal(0.3f, slug.maxSpread * slug.spreadYawScale, 4);
+            Assert.Equal(0.15f, slug.minSpread, 4);
+            Assert.Equal(0.3f, slug.maxSpread, 4);
             Assert.Equal(0.15f, rifle.spreadBloomValue, 4);
         }
     }
